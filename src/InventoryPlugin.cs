@@ -299,11 +299,11 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
       // in-memory dictionaries matching the store across restarts.
       LoadCache();
 
-      // Handle policy.
-      if (_newPluginPolicy != null)
+      // Handle policy. It is taken before processing, so one set meanwhile waits for the next pass.
+      var newPluginPolicy = Interlocked.Exchange(ref _newPluginPolicy, null);
+      if (newPluginPolicy != null)
       {
-        ProcessPolicy(_newPluginPolicy);
-        _newPluginPolicy = null;
+        ProcessPolicy(newPluginPolicy);
       }
 
       // The timer is rebuilt on every pass while Active, so a changed FlushInterval takes effect
