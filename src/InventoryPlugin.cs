@@ -227,7 +227,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
             }
           }
 
-          Log?.Info("Inventory Plugin Data will be uploaded every {0}", TimeSpan.FromMilliseconds(_policy.UploadInterval));
+          Log?.Info("Inventory Plugin Data will be uploaded every {0}", TimeSpan.FromSeconds(_policy.UploadInterval));
           // Runs after the state becomes Active, because RaiseEvent drops every notification while
           // the state is anything else.
           NotifyInventory();
@@ -295,10 +295,6 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
         return;
       }
 
-      // The persisted cache is reloaded on every pass, then saved again at the end. This keeps the
-      // in-memory dictionaries matching the store across restarts.
-      LoadCache();
-
       // Handle policy. It is taken before processing, so one set meanwhile waits for the next pass.
       var newPluginPolicy = Interlocked.Exchange(ref _newPluginPolicy, null);
       if (newPluginPolicy != null)
@@ -306,8 +302,8 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
         ProcessPolicy(newPluginPolicy);
       }
 
-      // The timer is rebuilt on every pass while Active, so a changed FlushInterval takes effect
-      // on the next pass.
+      // While Active, EnableTimer rebuilds the timer only when it is not running or the stored
+      // FlushInterval changed, so a new interval takes effect on the next pass.
       if(_managerState == ManagerState.Active)
       {
         EnableTimer();
@@ -327,6 +323,10 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
 
       try
       {
+        // The persisted cache is loaded once, before the first pass. From then on memory is the one
+        // copy, saved at the end of each pass, on stop and on a suspend request.
+        LoadCache();
+
         // Register for notification.
         _notifier = new InventoryNotifier(Agent, GetAgentPluginInfo(), "{D766AAC8-8BFD-4696-9CBD-5FB5B8354C88}", () => Log);
 
@@ -387,6 +387,9 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
     protected override void OnPluginStopping()
     {
       Log?.Trace("OnPluginStopping: Stopping plugin.");
+
+      // The timer is static: a stopped plugin's timer would otherwise be kept by the next instance.
+      DisableTimer();
 
       try
       {
@@ -616,16 +619,22 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
     }
 
     /// <summary>
-    /// Any previous timer is stopped and disposed first, so only one flush handler is ever
-    /// attached.
+    /// A running timer with the stored interval is left running. Otherwise any previous timer is
+    /// stopped and disposed first, so only one flush handler is ever attached.
     /// </summary>
     private void EnableTimer()
     {
+      var interval = _inventoryManagerDataUtility.ReadPluginData(cache => cache.FlushInterval) * 1000;
+      if (_timer.Enabled && _timer.Interval == interval)
+      {
+        return;
+      }
+
       DisableTimer();
 
       _timer = new System.Timers.Timer
       {
-        Interval = _inventoryManagerDataUtility.ReadPluginData(cache => cache.FlushInterval) * 1000
+        Interval = interval
       };
       _timer.Elapsed += new ElapsedEventHandler(FlushInventoryNotifications);
       _timer.AutoReset = true;
@@ -676,9 +685,8 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
 
         // A Tag that is not an InventoryNotification throws here and is logged by the catch below.
         InventoryNotification notification = (InventoryNotification)e.Tag;
-        // Every notification is filed under this plugin's own id, so all records share one cache
-        // entry.
-        var pluginId = "{D766AAC8-8BFD-4696-9CBD-5FB5B8354C88}";
+        // Each notification is filed under the id of the plugin that raised it.
+        var pluginId = eventName;
 
         if (!ValidateInventoryNotification(notification))
         {

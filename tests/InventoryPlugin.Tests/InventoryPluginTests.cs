@@ -1,5 +1,7 @@
+using Torritix.Client.Framework.Interfaces.AgentEvents;
 using Torritix.Genoa.Agent.Interfaces.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common;
+using Torritix.Genoa.Agent.Plugin.Common.DataModels;
 using Torritix.Genoa.Agent.Plugin.Inventory.Utilities;
 using Xunit;
 
@@ -89,6 +91,34 @@ namespace InventoryPluginTests
         }
     }
 
+    public class NotificationTests
+    {
+        [Fact]
+        public void StateReportsAreFiledUnderTheReportingPlugin()
+        {
+            using var host = new Host().StartActive();
+            host.ReportStateChange();
+
+            var queued = Assert.Single(host.Upload());
+            Assert.Equal(Host.Other, queued.PluginId);
+            var change = Assert.Single(queued.Payload);
+            Assert.Equal(("PluginState", "Active", "Disabled"), (change.Field, change.OldValue, change.NewValue));
+        }
+
+        [Fact]
+        public void OnlyChangedDependenciesOfTheRightTypeAreRecorded()
+        {
+            using var host = new Host().StartActive();
+            host.Report(Host.Other, InventoryNotificationType.NotifyPluginState, new AgentPluginInfo { PluginName = "Foo" });
+            host.Report(Host.Other, InventoryNotificationType.NotifyDependencyStateChanged, new ChangedInfo { Field = "Same", OldValue = "1", NewValue = "1" });
+            host.Report(Host.Other, InventoryNotificationType.NotifyPluginState, new ChangedInfo { Field = "WrongType", OldValue = "1", NewValue = "2" });
+            host.Report(Host.Other, InventoryNotificationType.NotifyDependencyStateChanged, new ChangedInfo { Field = "Driver", OldValue = "1", NewValue = "2" });
+
+            var change = Assert.Single(Assert.Single(host.Upload()).Payload);
+            Assert.Equal("Driver", change.Field);
+        }
+    }
+
     public class UploadTests
     {
         [Fact]
@@ -118,6 +148,57 @@ namespace InventoryPluginTests
             host.SetPolicy(3);
             Host.WaitFor(host.Plugin.UploadData);
             Assert.Contains(host.LastUpload().SelectMany(q => q.Payload), c => c.Field == "PolicyIteration" && c.OldValue == "1" && c.NewValue == "2");
+        }
+
+        [Fact]
+        public void RecordsRaisedBetweenPassesAreUploadedOnce()
+        {
+            using var host = new Host(passSeconds: 0.1).StartActive();
+            host.ReportStateChange();
+            Thread.Sleep(500);
+            Assert.Contains(host.Upload(), q => q.PluginId == Host.Other);
+
+            Thread.Sleep(500);
+            Assert.False(host.Plugin.UploadData());
+        }
+
+        [Fact]
+        public void TimerUploadsWhenIntervalIsLongerThanPassPeriod()
+        {
+            using var host = new Host(passSeconds: 0.2).StartActive("{\"Enabled\":true,\"UploadInterval\":1,\"AgentDataHandlers\":[\"REST Manager\"]}");
+            host.ReportStateChange();
+            Host.WaitFor(() => host.Rest.LastPayload != null);
+            Assert.Contains(host.LastUpload(), q => q.PluginId == Host.Other);
+        }
+    }
+
+    public class RestartAndSuspendTests
+    {
+        [Fact]
+        public void RecordsNotUploadedSurviveRestart()
+        {
+            string folder;
+            using (var first = new Host().StartActive())
+            {
+                first.ReportStateChange();
+                folder = first.Folder;
+            }
+
+            using var second = new Host(folder).StartActive();
+            Assert.Contains(second.Upload(), q => q.PluginId == Host.Other);
+        }
+
+        [Fact]
+        public void SuspendRequestSavesRecords()
+        {
+            using var host = new Host().StartActive();
+            // The pass that applied the policy has saved the cache once it holds the policy.
+            Host.WaitFor(() => host.Stored.Contains("PolicyVersion"));
+            host.ReportStateChange();
+            Assert.DoesNotContain(Host.Other, host.Stored);
+
+            host.Agent.RaiseEvent("{0C8444C4-22DF-4C24-86DE-0198B828DEEF}", host.Agent, new PowerBroadcastEventArgs(PowerBroadcastStatusChange.SuspendRequested));
+            Assert.Contains(Host.Other, host.Stored);
         }
     }
 }
