@@ -4,6 +4,7 @@ using Torritix.Client.Framework.Interfaces;
 using Torritix.Genoa.Agent.Interfaces.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common;
 using Torritix.Genoa.Agent.Plugin.Common.DataModels;
+using Torritix.Genoa.Agent.Plugin.Inventory;
 using Xunit;
 
 // InventoryPlugin keeps its flush timer in a static field.
@@ -23,7 +24,7 @@ namespace InventoryPluginTests
         public readonly Agent Agent;
         public readonly DeviceManager Device;
         public readonly RestManager Rest;
-        public readonly Torritix.Genoa.Agent.Plugin.Inventory.InventoryPlugin Plugin;
+        public readonly InventoryPlugin Plugin;
         private bool _stopped;
 
         public Host(string folder = null, bool withRest = true, double passSeconds = 3600)
@@ -32,7 +33,7 @@ namespace InventoryPluginTests
             Agent = new Agent(Folder);
             Device = new DeviceManager(Agent);
             Rest = new RestManager(Agent);
-            Plugin = new Torritix.Genoa.Agent.Plugin.Inventory.InventoryPlugin(Agent) { Period = TimeSpan.FromSeconds(passSeconds) };
+            Plugin = new InventoryPlugin(Agent) { Period = TimeSpan.FromSeconds(passSeconds) };
             Agent.Add(Device, Plugin);
             if (withRest)
             {

@@ -141,7 +141,8 @@ namespace InventoryPluginTests
             const string otherHandler = "{\"Enabled\":true,\"UploadInterval\":3600,\"AgentDataHandlers\":[\"Other\"]}";
             using var host = new Host().StartActive(otherHandler);
             host.SetPolicy(2, otherHandler);
-            Thread.Sleep(500);
+            // The pass that applied policy 2 has saved its records.
+            Host.WaitFor(() => host.Stored.Contains("\\\"PolicyIteration\\\":2"));
             Assert.False(host.Plugin.UploadData());
             Assert.Null(host.Rest.LastPayload);
 
