@@ -4,7 +4,6 @@
 using Newtonsoft.Json;
 using Stubs;
 using Torritix.Client.Framework.Common;
-using Torritix.Client.Framework.Interfaces;
 using Torritix.Client.Framework.Interfaces.AgentEvents;
 using Torritix.Genoa.Agent.Interfaces.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common;
@@ -63,7 +62,6 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
     }
 }
 
-agent.State = AgentState.ShuttingDown;
 agent.Stop();
 
 void Notify(string pluginId, InventoryNotificationType type, object payload) =>

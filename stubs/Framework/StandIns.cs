@@ -56,7 +56,17 @@ namespace Stubs
 
         public void Start() => _plugins.ForEach(p => p.Start());
 
-        public void Stop() => _plugins.ForEach(p => p.Stop());
+        /// <summary>
+        /// Shuts the agent down: its state becomes ShuttingDown and its plugins stop, once.
+        /// </summary>
+        public void Stop()
+        {
+            if (State != AgentState.ShuttingDown)
+            {
+                State = AgentState.ShuttingDown;
+                _plugins.ForEach(p => p.Stop());
+            }
+        }
     }
 
     [Plugin("{5B0E2C61-7D43-4F0A-9C1E-2A8F6D3B4E71}", "Device Manager", Version = "1.0")]

@@ -1,9 +1,9 @@
 using Newtonsoft.Json;
 using Stubs;
-using Torritix.Client.Framework.Interfaces;
 using Torritix.Genoa.Agent.Interfaces.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common;
 using Torritix.Genoa.Agent.Plugin.Common.DataModels;
+using Torritix.Genoa.Agent.Plugin.Common.Policy.Inventory;
 using Torritix.Genoa.Agent.Plugin.Inventory;
 using Xunit;
 
@@ -25,7 +25,6 @@ namespace InventoryPluginTests
         public readonly DeviceManager Device;
         public readonly RestManager Rest;
         public readonly InventoryPlugin Plugin;
-        private bool _stopped;
 
         public Host(string folder = null, bool withRest = true, double passSeconds = 3600)
         {
@@ -46,7 +45,7 @@ namespace InventoryPluginTests
         public string Stored => File.ReadAllText(Path.Combine(Folder, "Inventory Plugin.json"));
 
         public void SetPolicy(long iteration, string json = Policy) =>
-            Plugin.OnSetPolicies(new PluginPolicy { PolicyVersion = 1, PolicyIteration = iteration, Policy = json }, false);
+            Plugin.OnSetPolicies(new PluginPolicy { PolicyVersion = InventoryPolicyManagement.SupportedPolicyVersion, PolicyIteration = iteration, Policy = json }, false);
 
         /// <summary>
         /// Starts the agent and applies policy 1.
@@ -89,16 +88,6 @@ namespace InventoryPluginTests
             }
         }
 
-        public void Stop()
-        {
-            if (!_stopped)
-            {
-                _stopped = true;
-                Agent.State = AgentState.ShuttingDown;
-                Agent.Stop();
-            }
-        }
-
-        public void Dispose() => Stop();
+        public void Dispose() => Agent.Stop();
     }
 }

@@ -2,6 +2,7 @@ using Torritix.Client.Framework.Interfaces.AgentEvents;
 using Torritix.Genoa.Agent.Interfaces.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common;
 using Torritix.Genoa.Agent.Plugin.Common.DataModels;
+using Torritix.Genoa.Agent.Plugin.Common.Policy.Inventory;
 using Torritix.Genoa.Agent.Plugin.Inventory.Utilities;
 using Xunit;
 
@@ -21,7 +22,7 @@ namespace InventoryPluginTests
             Assert.Equal("NoPolicy", host.State);
             Assert.True(started);
 
-            host.Stop();
+            host.Agent.Stop();
             Assert.Equal("Stopped", host.State);
             Assert.True(stopped);
         }
@@ -72,8 +73,8 @@ namespace InventoryPluginTests
         public void BrokenPolicyIsInvalid()
         {
             using var host = new Host();
-            Assert.True(host.Plugin.IsValid(new PluginPolicy { PolicyVersion = 1, Policy = Host.Policy }));
-            Assert.False(host.Plugin.IsValid(new PluginPolicy { PolicyVersion = 1, Policy = "{\"Enabled\":true,\"UploadInterval\":" }));
+            Assert.True(host.Plugin.IsValid(new PluginPolicy { PolicyVersion = InventoryPolicyManagement.SupportedPolicyVersion, Policy = Host.Policy }));
+            Assert.False(host.Plugin.IsValid(new PluginPolicy { PolicyVersion = InventoryPolicyManagement.SupportedPolicyVersion, Policy = "{\"Enabled\":true,\"UploadInterval\":" }));
         }
 
         [Fact]
