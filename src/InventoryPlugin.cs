@@ -50,6 +50,11 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
     /// directly, so an entry with fewer lists throws there.
     /// </summary>
     private ConcurrentDictionary<string, List<List<object>>> _allPluginsCache = new ConcurrentDictionary<string, List<List<object>>>();
+    /// <summary>
+    /// Guards _allPluginsCache. The dictionary itself is replaced by LoadCache and ReadCache, so it
+    /// can't serve as its own lock.
+    /// </summary>
+    private readonly object _cacheLock = new object();
     private const int PluginChangedInfo = 0;
     private const int PolicyChangedInfo = 1;
     private const int DependencyChangedInfo = 2;
@@ -123,7 +128,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
 
     /// <summary>
     /// Timer callback, run on a thread-pool thread. Uploads only while the state is Active and the
-    /// REST Manager plugin reports itself enabled.
+    /// REST Manager plugin is present and reports itself enabled.
     /// </summary>
     private void FlushInventoryNotifications(object source, ElapsedEventArgs e)
     {
@@ -131,11 +136,15 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
 
       if (_managerState == ManagerState.Active)
       {
-        if (restPlugin.PluginEnabled)
+        if (restPlugin?.PluginEnabled == true)
         {
           if (_inventoryPayload != null)
           {
-            UploadData();
+            // Keeps a disabling policy and an overlapping tick off _processedNotifications.
+            lock (_syncObject)
+            {
+              UploadData();
+            }
           }
           else
           {
@@ -144,7 +153,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
         }
         else
         {
-          Log?.Info("{0} plugin is not yet active, so not pushing data to the Queue", restPlugin.PluginName);
+          Log?.Info("{0} plugin is not yet active, so not pushing data to the Queue", "REST Manager");
         }
       }
     }
@@ -501,7 +510,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
       Log?.Trace("Checking for invalid types and removing them.");
 
       int removedCount = 0;
-      lock (_allPluginsCache)
+      lock (_cacheLock)
       {
         foreach (var cache in _allPluginsCache.ToList())
         {
@@ -555,7 +564,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
       ConcurrentDictionary<string, List<List<object>>> tempCache = new ConcurrentDictionary<string, List<List<object>>>();
       try
       {
-        lock (_allPluginsCache)
+        lock (_cacheLock)
         {
           foreach (var cache in _allPluginsCache.ToList())
           {
@@ -588,7 +597,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
 
         _inventoryManagerDataUtility.UpdatePluginData(cache =>
         {
-          lock (_allPluginsCache)
+          lock (_cacheLock)
           {
             cache.AllPluginsCache = JsonConvert.SerializeObject(_allPluginsCache, Formatting.None, new JsonSerializerSettings
             {
@@ -696,7 +705,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
         List<ChangedInfo> info = new List<ChangedInfo>();
         List<List<object>> inventoryLists = new List<List<object>>();
 
-        lock (_allPluginsCache)
+        lock (_cacheLock)
         {
           // The first notification for an id creates the entry with nothing to compare against, so
           // it produces no change records. A dependency notification in this path is not stored.

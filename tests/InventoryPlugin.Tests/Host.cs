@@ -90,4 +90,28 @@ namespace InventoryPluginTests
 
         public void Dispose() => Agent.Stop();
     }
+
+    /// <summary>
+    /// Takes the place of standard error, where the plugin logs, and hands each line to OnLine.
+    /// </summary>
+    sealed class LogWatch : StringWriter
+    {
+        private readonly TextWriter _standardError = Console.Error;
+
+        public Action<string> OnLine = _ => { };
+
+        public LogWatch() => Console.SetError(this);
+
+        public override void WriteLine(string value)
+        {
+            base.WriteLine(value);
+            OnLine(value);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            Console.SetError(_standardError);
+            base.Dispose(disposing);
+        }
+    }
 }

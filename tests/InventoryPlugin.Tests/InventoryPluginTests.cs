@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Torritix.Client.Framework.Interfaces.AgentEvents;
 using Torritix.Genoa.Agent.Interfaces.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common;
@@ -70,6 +71,23 @@ namespace InventoryPluginTests
         }
 
         [Fact]
+        public void PolicySetWhileOneIsAppliedIsAppliedNext()
+        {
+            using var log = new LogWatch();
+            using var host = new Host();
+            log.OnLine = line =>
+            {
+                if (line.EndsWith("Inventory Plugin is active."))
+                {
+                    host.SetPolicy(2, Disabled);
+                }
+            };
+            host.Agent.Start();
+            host.SetPolicy(1);
+            Host.WaitFor(() => host.State == "Disabled");
+        }
+
+        [Fact]
         public void BrokenPolicyIsInvalid()
         {
             using var host = new Host();
@@ -117,6 +135,18 @@ namespace InventoryPluginTests
 
             var change = Assert.Single(Assert.Single(host.Upload()).Payload);
             Assert.Equal("Driver", change.Field);
+        }
+
+        [Fact]
+        public void ReportsDuringSavesAreAllKept()
+        {
+            // Each pass saves, and so rereads, the cache while the reports arrive.
+            using var host = new Host(passSeconds: 0.001).StartActive();
+            Parallel.For(0, 500, i => host.Report(Host.Other, InventoryNotificationType.NotifyPluginState, new AgentPluginInfo { PluginState = "S" + i }));
+            host.Agent.Stop();
+
+            var stored = new InventoryManagerDataUtility(host.Agent, null).ReadPluginData(cache => cache.AllPluginsCache);
+            Assert.Equal(500, JsonConvert.DeserializeObject<Dictionary<string, List<List<object>>>>(stored)[Host.Other][0].Count);
         }
     }
 
@@ -171,6 +201,14 @@ namespace InventoryPluginTests
             host.ReportStateChange();
             Host.WaitFor(() => host.Rest.LastPayload != null);
             Assert.Contains(host.LastUpload(), q => q.PluginId == Host.Other);
+        }
+
+        [Fact]
+        public void TimerWaitsForMissingRestManager()
+        {
+            using var log = new LogWatch();
+            using var host = new Host(withRest: false).StartActive("{\"Enabled\":true,\"UploadInterval\":1}");
+            Host.WaitFor(() => log.ToString().Contains("REST Manager plugin is not yet active"));
         }
     }
 
