@@ -94,7 +94,7 @@ namespace InventoryPluginTests
     /// <summary>
     /// Takes the place of standard error, where the plugin logs, and hands each line to OnLine.
     /// </summary>
-    sealed class LogWatch : StringWriter
+    sealed class LogWatch : TextWriter
     {
         private readonly TextWriter _standardError = Console.Error;
 
@@ -102,11 +102,9 @@ namespace InventoryPluginTests
 
         public LogWatch() => Console.SetError(this);
 
-        public override void WriteLine(string value)
-        {
-            base.WriteLine(value);
-            OnLine(value);
-        }
+        public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
+
+        public override void WriteLine(string value) => OnLine(value);
 
         protected override void Dispose(bool disposing)
         {

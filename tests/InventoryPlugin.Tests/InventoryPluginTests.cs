@@ -206,9 +206,10 @@ namespace InventoryPluginTests
         [Fact]
         public void TimerWaitsForMissingRestManager()
         {
-            using var log = new LogWatch();
+            var waiting = false;
+            using var log = new LogWatch { OnLine = line => waiting |= line.EndsWith("REST Manager plugin is not yet active, so not pushing data to the Queue") };
             using var host = new Host(withRest: false).StartActive("{\"Enabled\":true,\"UploadInterval\":1}");
-            Host.WaitFor(() => log.ToString().Contains("REST Manager plugin is not yet active"));
+            Host.WaitFor(() => waiting);
         }
     }
 
