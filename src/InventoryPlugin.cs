@@ -46,7 +46,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
     /// <summary>
     /// Keyed by plugin id. Each value always holds three lists, indexed by PluginChangedInfo (0),
     /// PolicyChangedInfo (1) and DependencyChangedInfo (2). They hold AgentPluginInfo, PluginPolicy
-    /// and ChangedInfo objects in arrival order. ValidateCache and ReadCache index [0], [1] and [2]
+    /// and ChangedInfo objects in arrival order. ValidateCache and ReadCache index all three lists
     /// directly, so an entry with fewer lists throws there.
     /// </summary>
     private ConcurrentDictionary<string, List<List<object>>> _allPluginsCache = new ConcurrentDictionary<string, List<List<object>>>();
@@ -514,9 +514,9 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
       {
         foreach (var cache in _allPluginsCache.ToList())
         {
-          removedCount += cache.Value[0].RemoveAll(x => x.GetType() != typeof(AgentPluginInfo));
-          removedCount += cache.Value[1].RemoveAll(x => x.GetType() != typeof(PluginPolicy));
-          removedCount += cache.Value[2].RemoveAll(x => x.GetType() != typeof(ChangedInfo));
+          removedCount += cache.Value[PluginChangedInfo].RemoveAll(x => x.GetType() != typeof(AgentPluginInfo));
+          removedCount += cache.Value[PolicyChangedInfo].RemoveAll(x => x.GetType() != typeof(PluginPolicy));
+          removedCount += cache.Value[DependencyChangedInfo].RemoveAll(x => x.GetType() != typeof(ChangedInfo));
         }
       }
 
@@ -568,9 +568,9 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
         {
           foreach (var cache in _allPluginsCache.ToList())
           {
-            List<object> agentPluginInfo = new List<object>(JsonConvert.DeserializeObject<List<AgentPluginInfo>>(JsonConvert.SerializeObject(cache.Value[0])));
-            List<object> pluginPolicy = new List<object>(JsonConvert.DeserializeObject<List<PluginPolicy>>(JsonConvert.SerializeObject(cache.Value[1])));
-            List<object> changedInfo = new List<object>(JsonConvert.DeserializeObject<List<ChangedInfo>>(JsonConvert.SerializeObject(cache.Value[2])));
+            List<object> agentPluginInfo = new List<object>(JsonConvert.DeserializeObject<List<AgentPluginInfo>>(JsonConvert.SerializeObject(cache.Value[PluginChangedInfo])));
+            List<object> pluginPolicy = new List<object>(JsonConvert.DeserializeObject<List<PluginPolicy>>(JsonConvert.SerializeObject(cache.Value[PolicyChangedInfo])));
+            List<object> changedInfo = new List<object>(JsonConvert.DeserializeObject<List<ChangedInfo>>(JsonConvert.SerializeObject(cache.Value[DependencyChangedInfo])));
 
             tempCache.TryAdd(cache.Key, new List<List<object>> { agentPluginInfo, pluginPolicy, changedInfo });
           }
@@ -744,7 +744,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
                 Log?.Trace($"Creating NotifyPluginState change info.");
                 // A deep copy through JSON yields a typed AgentPluginInfo even if the stored item
                 // is still a raw JSON object.
-                var agentInfoDeepCopy = JsonConvert.DeserializeObject<List<AgentPluginInfo>>(JsonConvert.SerializeObject(inventoryLists.First()));
+                var agentInfoDeepCopy = JsonConvert.DeserializeObject<List<AgentPluginInfo>>(JsonConvert.SerializeObject(inventoryLists[PluginChangedInfo]));
 
                 // Create compare and create ChangedInfo object
                 if (agentInfoDeepCopy.Any())
