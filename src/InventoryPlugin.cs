@@ -201,7 +201,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
 
           lock (_syncObject)
           {
-            _policy = newPolicy!;
+            _policy = newPolicy;
 
             _policy.DumpAgentDataHandlerPolicy(Log);
 
@@ -291,7 +291,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
 
     public bool IsValid(PluginPolicy rawPolicy)
     {
-      return InventoryPolicyManagement.GetInstance(Log).ValidateAndMigrate(rawPolicy!) != null;
+      return InventoryPolicyManagement.GetInstance(Log).ValidateAndMigrate(rawPolicy) != null;
     }
 
     protected override void OnPluginProcess()
@@ -645,7 +645,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
       {
         Interval = interval
       };
-      _timer.Elapsed += new ElapsedEventHandler(FlushInventoryNotifications);
+      _timer.Elapsed += FlushInventoryNotifications;
       _timer.AutoReset = true;
       _timer.Enabled = true;
       Log?.Info("Upload Interval is {0}", TimeSpan.FromMilliseconds(_timer.Interval));
@@ -654,7 +654,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
     private void DisableTimer()
     {
       // A timer that is already disabled is left alone, including the initial static one.
-      if (_timer.Enabled == true)
+      if (_timer.Enabled)
       {
         _timer.Enabled = false;
         _timer.Elapsed -= FlushInventoryNotifications;
@@ -735,13 +735,13 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
           }, (_, entry) =>
           {
             Log?.Trace($"Looking up Plugin Id {pluginId} to add update to.");
-            inventoryLists = _allPluginsCache[pluginId];
+            inventoryLists = entry;
 
             switch (notification.type)
             {
               // NotifyPluginState
               case InventoryNotificationType.NotifyPluginState:
-                Log?.Trace($"Creating NotifyPluginState change info.");
+                Log?.Trace("Creating NotifyPluginState change info.");
                 // A deep copy through JSON yields a typed AgentPluginInfo even if the stored item
                 // is still a raw JSON object.
                 var agentInfoDeepCopy = JsonConvert.DeserializeObject<List<AgentPluginInfo>>(JsonConvert.SerializeObject(inventoryLists[PluginChangedInfo]));
@@ -760,7 +760,7 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
 
               // NotifyUpdatedPolicy
               case InventoryNotificationType.NotifyUpdatedPolicy:
-                Log?.Trace($"Creating NotifyUpdatedPolicy change info.");
+                Log?.Trace("Creating NotifyUpdatedPolicy change info.");
                 var policyDeepCopy = inventoryLists[PolicyChangedInfo];
 
                 // Create compare and create ChangedInfo object
@@ -777,13 +777,13 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
 
               // NotifyDependencyStateChanged
               case InventoryNotificationType.NotifyDependencyStateChanged:
-                Log?.Trace($"Creating NotifyDependencyStateChanged change info.");
+                Log?.Trace("Creating NotifyDependencyStateChanged change info.");
                 var dependency = (ChangedInfo)notification.NotificationPayload;
 
                 // Unchanged dependencies are stored in the history but produce no change record.
                 if (dependency.OldValue != dependency.NewValue)
                 {
-                  info.Add((ChangedInfo)notification.NotificationPayload);
+                  info.Add(dependency);
                 }
 
                 // Store notification in the list
