@@ -536,10 +536,10 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
           _allPluginsCache = JsonConvert.DeserializeObject<ConcurrentDictionary<string, List<List<object>>>>(allPluginCache);
         }
 
-        var inventoryClassCache = _inventoryManagerDataUtility.ReadPluginData(cache => cache.InventoryPayload);
-        if (inventoryClassCache != null)
+        var inventoryPayload = _inventoryManagerDataUtility.ReadPluginData(cache => cache.InventoryPayload);
+        if (inventoryPayload != null)
         {
-          _inventoryPayload = JsonConvert.DeserializeObject<ConcurrentDictionary<string, List<ChangedInfo>>>(inventoryClassCache);
+          _inventoryPayload = JsonConvert.DeserializeObject<ConcurrentDictionary<string, List<ChangedInfo>>>(inventoryPayload);
         }
 
         ReadCache();
@@ -761,14 +761,14 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
               // NotifyUpdatedPolicy
               case InventoryNotificationType.NotifyUpdatedPolicy:
                 Log?.Trace("Creating NotifyUpdatedPolicy change info.");
-                var policyDeepCopy = inventoryLists[PolicyChangedInfo];
+                var storedPolicies = inventoryLists[PolicyChangedInfo];
 
                 // Create compare and create ChangedInfo object
-                if (policyDeepCopy.Any())
+                if (storedPolicies.Any())
                 {
                   // The last stored item is cast directly. It has to be a typed PluginPolicy,
                   // which ReadCache ensures after a load.
-                  info = ComparePlugins((PluginPolicy)notification.NotificationPayload, (PluginPolicy)policyDeepCopy.Last());
+                  info = ComparePlugins((PluginPolicy)notification.NotificationPayload, (PluginPolicy)storedPolicies.Last());
                 }
 
                 // store notification in the list
@@ -898,21 +898,21 @@ namespace Torritix.Genoa.Agent.Plugin.Inventory
       foreach (PropertyInfo property in oldData.GetType().GetProperties())
       {
         // Get the value of the property for each object
-        var value1 = property.GetValue(oldData, null);
-        var value2 = property.GetValue(newData, null);
+        var oldValue = property.GetValue(oldData, null);
+        var newValue = property.GetValue(newData, null);
 
         // Compare the values
-        if (!Object.Equals(value1, value2))
+        if (!Object.Equals(oldValue, newValue))
         {
           // if the values are different add them to info
-          string stringValue1 = (value1 == null) ? "null" : value1.ToString();
-          string stringValue2 = (value2 == null) ? "null" : value2.ToString();
+          string oldText = (oldValue == null) ? "null" : oldValue.ToString();
+          string newText = (newValue == null) ? "null" : newValue.ToString();
 
           info.Add(new ChangedInfo()
           {
             Field = property.Name,
-            OldValue = stringValue1,
-            NewValue = stringValue2
+            OldValue = oldText,
+            NewValue = newText
           });
         }
       }
